@@ -3,6 +3,7 @@
 // run one at a time, each from an empty settings file and the start's world.
 using System;
 using System.Collections;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -23,6 +24,7 @@ public sealed class JobTests : IDisposable
 
     public JobTests()
     {
+        // The plugin's statics back to how a first load finds them.
         foreach (var t in new[] { typeof(Buffs), typeof(BuffTab) })
             foreach (var f in t.GetFields(BindingFlags.Static | BindingFlags.NonPublic))
                 if (f.IsInitOnly) (f.GetValue(null) as IDictionary)?.Clear();
@@ -86,7 +88,7 @@ public sealed class JobTests : IDisposable
     {
         Run("target Alex", "click Forsaken powers", "click Storm Blessing", "switch", "click Other", "switch",
             "click Set & item effects", "switch", "click Ailments", "click Burning", "switch");
-        var first = new System.Collections.Generic.Dictionary<string, float>();
+        var first = new Dictionary<string, float>();
         while (Time.unscaledTime < 61)
         {
             H.Frame(0.1f);
