@@ -67,16 +67,18 @@ namespace Elrivia.BuffMeDaddy.Example
             var words = line.Trim().Split(' ', 2);
             string arg = words.Length > 1 ? words[1].Trim() : "";
             // A last word that is a number picks the Nth match, unless the whole text shows.
-            int sp = arg.LastIndexOf(' '), n = 1;
-            string text = sp > 0 && int.TryParse(arg.Substring(sp + 1), out n) && Panel.Count(arg) == 0 ? arg.Substring(0, sp) : arg;
-            if (text == arg) n = 1;
+            (string, int) Nth()
+            {
+                int sp = arg.LastIndexOf(' ');
+                return sp > 0 && int.TryParse(arg.Substring(sp + 1), out int n) && Panel.Count(arg) == 0 ? (arg.Substring(0, sp), n) : (arg, 1);
+            }
             try
             {
                 switch (words[0])
                 {
-                    case "click": Panel.Click(text, n); break;
-                    case "double": Panel.Double(text, n); break;
-                    case "right": Panel.Right(text, n); break;
+                    case "click": { var (text, n) = Nth(); Panel.Click(text, n); break; }
+                    case "double": { var (text, n) = Nth(); Panel.Double(text, n); break; }
+                    case "right": { var (text, n) = Nth(); Panel.Right(text, n); break; }
                     case "switch": Panel.Flip(arg.Length > 0 ? int.Parse(arg) : 1); break;
                     case "type": Panel.Type(arg); break;
                     case "enter": Panel.Enter(); break;

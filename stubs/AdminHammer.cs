@@ -300,9 +300,10 @@ namespace Elrivia.AdminHammer
         /// <summary>What shows text: exactly (case aside) if anything does, else within its text.</summary>
         private List<Widget> Find(string text)
         {
-            var all = All(_area).Select(t => t.GetComponent<Widget>()).Where(w => w != null && text.Length > 0 && Label(w).Length > 0).ToList();
-            var exact = all.Where(w => string.Equals(Label(w), text, StringComparison.OrdinalIgnoreCase)).ToList();
-            return exact.Count > 0 ? exact : all.Where(w => Label(w).IndexOf(text, StringComparison.OrdinalIgnoreCase) >= 0).ToList();
+            if (text.Length == 0) return new List<Widget>();
+            var all = All(_area).Select(t => t.GetComponent<Widget>()).Where(w => w != null).Select(w => (Widget: w, Label: Label(w))).ToList();
+            var exact = all.Where(x => string.Equals(x.Label, text, StringComparison.OrdinalIgnoreCase)).ToList();
+            return (exact.Count > 0 ? exact : all.Where(x => x.Label.IndexOf(text, StringComparison.OrdinalIgnoreCase) >= 0)).Select(x => x.Widget).ToList();
         }
 
         public int Count(string text) => Find(text).Count;
