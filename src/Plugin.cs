@@ -1,4 +1,6 @@
 using System;
+using System.Linq;
+using System.Reflection;
 using BepInEx;
 using BepInEx.Configuration;
 using Elrivia.AdminHammer;
@@ -23,10 +25,10 @@ namespace Elrivia.BuffMeDaddy {
         /// Answers only for "AdminHammer", using the loaded "AdminHammer-*" assembly whose name
         /// sorts highest as a string ("-9" beats "-10"). It returns null when none is loaded.
         /// </summary>
-        static System.Reflection.Assembly NewestAdminHammer(object sender, ResolveEventArgs e) {
-            if (new System.Reflection.AssemblyName(e.Name).Name != "AdminHammer") return null;
-            return System.Linq.Enumerable.FirstOrDefault(System.Linq.Enumerable.OrderByDescending(
-                System.Linq.Enumerable.Where(AppDomain.CurrentDomain.GetAssemblies(), a => a.GetName().Name.StartsWith("AdminHammer-")), a => a.GetName().Name));
+        static Assembly NewestAdminHammer(object sender, ResolveEventArgs e) {
+            if (new AssemblyName(e.Name).Name != "AdminHammer") return null;
+            return AppDomain.CurrentDomain.GetAssemblies().Where(a => a.GetName().Name.StartsWith("AdminHammer-"))
+                .OrderByDescending(a => a.GetName().Name).FirstOrDefault();
         }
         void OnDestroy() { AppDomain.CurrentDomain.AssemblyResolve -= NewestAdminHammer; }
 
