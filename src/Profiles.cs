@@ -1,3 +1,4 @@
+using System;
 using System.Linq;
 using System.Collections.Generic;
 
@@ -21,13 +22,13 @@ internal static class Profiles
         get
         {
             List<Profile> list = new List<Profile>();
-            foreach (var entry in Plugin.ProfilesCfg.Value.Split(new[] { ';' }, System.StringSplitOptions.RemoveEmptyEntries))
+            foreach (var entry in Plugin.ProfilesCfg.Value.Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries))
             {
                 int eq = entry.IndexOf('=');
                 // Entries with no '=' or an empty name are skipped.
                 if (eq <= 0) continue;
                 Profile p = new Profile { Name = entry.Substring(0, eq).Trim() };
-                foreach (var kv in entry.Substring(eq + 1).Split(new[] { ',' }, System.StringSplitOptions.RemoveEmptyEntries))
+                foreach (var kv in entry.Substring(eq + 1).Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries))
                 {
                     string[] parts = kv.Split(':');
                     // An effect counts as on only when its value is exactly "1"; a missing value
@@ -48,7 +49,7 @@ internal static class Profiles
         name = new string(name.Where(c => c != ';' && c != '=' && c != ',' && c != ':').ToArray()).Trim();
         if (name.Length == 0) return;
         // Matching ignores case, so "stats" replaces "Stats"; the new preset goes to the end.
-        List<Profile> list = All.Where(p => !System.String.Equals(p.Name, name, System.StringComparison.OrdinalIgnoreCase)).ToList();
+        List<Profile> list = All.Where(p => !string.Equals(p.Name, name, StringComparison.OrdinalIgnoreCase)).ToList();
         list.Add(new Profile { Name = name, Fx = fx });
         Write(list);
     }
