@@ -137,7 +137,7 @@ namespace Elrivia.BuffMeDaddy
             foreach (var p in Profiles.All)
             {
                 var profile = p;
-                var count = p.Fx.Count(f => f.Item2);
+                var unlimited = p.Fx.Count(f => f.Unlimited);
 
                 // Applying a profile is by far the thing you do most, so that is
                 // the whole row; removing one hides behind the small ×.
@@ -146,7 +146,7 @@ namespace Elrivia.BuffMeDaddy
                 Text(line.transform, p.Name, "medium", 13.5f, Color.white,
                     10, 0, w - 32 - 80, 34, TextAlignmentOptions.Left).overflowMode = TextOverflowModes.Ellipsis;
                 // For example "5 · 2∞" is five effects, two of them kept with no time limit.
-                Text(line.transform, $"{p.Fx.Count}{(count > 0 ? $" · {count}∞" : "")}",
+                Text(line.transform, $"{p.Fx.Count}{(unlimited > 0 ? $" · {unlimited}∞" : "")}",
                     "mono", 11.5f, C("mute"), w - 32 - 70, 0, 60, 34, TextAlignmentOptions.Right);
                 On(line, () => Apply(profile));
 
@@ -229,16 +229,16 @@ namespace Elrivia.BuffMeDaddy
             // Entries whose saved effect name matches no known effect are dropped, so the count
             // reported below is what was actually found.
             var loaded = p.Fx
-                .Select(f => (e: Buffs.All.FirstOrDefault(x => x.Se.name == f.Item1), on: f.Item2))
+                .Select(f => (e: Buffs.All.FirstOrDefault(x => x.Se.name == f.Name), unlimited: f.Unlimited))
                 .Where(f => f.e != null).ToList();
 
             if (Me)
             {
-                foreach (var (e, on) in loaded)
+                foreach (var (e, unlimited) in loaded)
                 {
                     // The profile's flag is applied in both directions, so an effect saved without
                     // a time limit gets one again even if it had none here.
-                    Buffs.SetUnlimited(e, on);
+                    Buffs.SetUnlimited(e, unlimited);
                     Player.m_localPlayer?.GetSEMan().AddStatusEffect(e.Hash, true);
                     Buffs.KeepUnlimited();
                 }
@@ -250,7 +250,7 @@ namespace Elrivia.BuffMeDaddy
                 if (id.IsNone()) { AdminHammerApi.Status(TargetName + " is not online"); return; }
                 // Another player only gains keeps: entries saved with a time limit are given once
                 // and leave any existing keep on that effect as it was.
-                foreach (var (e, on) in loaded) { Buffs.GiveTo(id, e); if (on) Buffs.SetKept(id, e, true); }
+                foreach (var (e, unlimited) in loaded) { Buffs.GiveTo(id, e); if (unlimited) Buffs.SetKept(id, e, true); }
             }
 
             AdminHammerApi.Status(Me ? $"{p.Name}: {loaded.Count} effects on"

@@ -11,7 +11,7 @@ internal static class Profiles
     internal sealed class Profile
     {
         public string Name;
-        public List<(string Name, bool On)> Fx = new List<(string, bool)>();
+        public List<(string Name, bool Unlimited)> Fx = new List<(string, bool)>();
     }
 
     /// <summary>
@@ -31,8 +31,8 @@ internal static class Profiles
                 foreach (var kv in entry.Substring(eq + 1).Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries))
                 {
                     string[] parts = kv.Split(':');
-                    // An effect counts as on only when its value is exactly "1"; a missing value
-                    // means off.
+                    // An effect is kept with no time limit only when its value is exactly "1"; a
+                    // missing value means it has one.
                     if (parts[0].Trim().Length > 0)
                         p.Fx.Add((parts[0].Trim(), parts.Length > 1 && parts[1].Trim() == "1"));
                 }
@@ -42,7 +42,7 @@ internal static class Profiles
         }
     }
 
-    internal static void Save(string name, List<(string Name, bool On)> fx)
+    internal static void Save(string name, List<(string Name, bool Unlimited)> fx)
     {
         // Separator characters are stripped so the name cannot break the stored format; a name
         // that is empty after this is never saved.
@@ -64,6 +64,6 @@ internal static class Profiles
     private static void Write(List<Profile> list)
     {
         Plugin.ProfilesCfg.Value = string.Join(";", list.Select(p =>
-            p.Name + "=" + string.Join(",", p.Fx.Select(f => f.Name + ":" + (f.On ? "1" : "0")))));
+            p.Name + "=" + string.Join(",", p.Fx.Select(f => f.Name + ":" + (f.Unlimited ? "1" : "0")))));
     }
 }
