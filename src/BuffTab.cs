@@ -136,7 +136,6 @@ namespace Elrivia.BuffMeDaddy
 
             foreach (var p in Profiles.All)
             {
-                var profile = p;
                 var unlimited = p.Fx.Count(f => f.Unlimited);
 
                 // Applying a profile is by far the thing you do most, so that is
@@ -148,15 +147,15 @@ namespace Elrivia.BuffMeDaddy
                 // For example "5 · 2∞" is five effects, two of them kept with no time limit.
                 Text(line.transform, $"{p.Fx.Count}{(unlimited > 0 ? $" · {unlimited}∞" : "")}",
                     "mono", 11.5f, C("mute"), w - 32 - 70, 0, 60, 34, TextAlignmentOptions.Right);
-                On(line, () => Apply(profile));
+                On(line, () => Apply(p));
 
                 var del = Box(_rail, "Delete", NoColor, NoColor, 8);
                 Place(del.rectTransform, w - 28, y, 28, 34);
                 Fill(Text(del.transform, "×", "medium", 16, C("mute"), 0, 0, 28, 34, TextAlignmentOptions.Center).rectTransform, 0);
                 On(del, () =>
                 {
-                    Profiles.Delete(profile);
-                    AdminHammerApi.Status("Deleted " + profile.Name);
+                    Profiles.Delete(p);
+                    AdminHammerApi.Status("Deleted " + p.Name);
                     PaintRail();
                 });
                 y += 38;
@@ -194,15 +193,14 @@ namespace Elrivia.BuffMeDaddy
             {
                 var n = Buffs.All.Count(e => e.Category == c);
                 if (n == 0) continue;
-                var cat = c;
                 // No category is highlighted while a search is showing results from all of them.
                 CatRow(_rail, c, n, _query.Length == 0 && c == _cat, y, w, () =>
                 {
-                    _cat = cat;
+                    _cat = c;
                     // Picking a category ends any search and selects its first effect.
                     _query = "";
                     if (_search != null) _search.text = "";
-                    _sel = Buffs.All.FirstOrDefault(e => e.Category == cat);
+                    _sel = Buffs.All.FirstOrDefault(e => e.Category == c);
                     Paint();
                 });
                 y += 38;
