@@ -328,11 +328,11 @@ namespace Elrivia.BuffMeDaddy
             nameT.lineSpacing = -10;
             Text(_ins, _sel.Se.name, "mono", 12, C("mute"), x + 68, 58, w - 68, 18, TextAlignmentOptions.Left);
 
-            var on = Me ? Buffs.Active(_sel) : null;
+            var active = Me ? Buffs.Active(_sel) : null;
             var who = Me ? ZDOID.None : TargetId;
             string state = !Me ? "For " + TargetName
-                : on == null ? "Off"
-                : on.m_ttl <= 0 ? "On, no time limit" : $"On, {Mathf.CeilToInt(on.GetRemaningTime())} s left";
+                : active == null ? "Off"
+                : active.m_ttl <= 0 ? "On, no time limit" : $"On, {Mathf.CeilToInt(active.GetRemaningTime())} s left";
 
             float y = 92 + Meta(_ins, x, 92, w, new[]
             {
@@ -342,10 +342,10 @@ namespace Elrivia.BuffMeDaddy
             });
 
             y += 10;
-            bool on2 = Me ? Buffs.IsUnlimited(_sel) : Buffs.Kept(who, _sel);
+            bool switchOn = Me ? Buffs.IsUnlimited(_sel) : Buffs.Kept(who, _sel);
             Text(_ins, Me ? "No time limit" : "Keep topping up while I'm online",
                 "medium", 13, C("dim"), x, y, w - 50, 22, TextAlignmentOptions.Left);
-            Switch(_ins, x + w - 38, y, on2, yes =>
+            Switch(_ins, x + w - 38, y, switchOn, yes =>
             {
                 if (Me) Buffs.SetUnlimited(_sel, yes);
                 else { var id = TargetId; if (!id.IsNone()) Buffs.SetKept(id, _sel, yes); }
@@ -364,7 +364,7 @@ namespace Elrivia.BuffMeDaddy
             const float bottom = 423;
             Primary(_ins, "Give", x, bottom, (w - 8) / 2, 42, () => { DoGive(_sel); Paint(); });
             Secondary(_ins, "Remove", x + (w - 8) / 2 + 8, bottom + 3, (w - 8) / 2, 36,
-                () => { DoRemove(_sel); Paint(); }, enabled: !Me || on != null);
+                () => { DoRemove(_sel); Paint(); }, enabled: !Me || active != null);
             Secondary(_ins, "Remove all", x, bottom + 50, w, 36, () => { RemoveAll(); Paint(); });
         }
 
