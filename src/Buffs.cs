@@ -55,17 +55,17 @@ namespace Elrivia.BuffMeDaddy {
             return Regex.Replace(s, "(?<=[a-z])([A-Z])", " $1").Trim();
         }
 
-        static HashSet<string> _unl;
+        static HashSet<string> _unlimited;
         /// <summary>
         /// Parsed from config once. Afterwards only SetUnlimited changes it, and it writes it back.
         /// </summary>
-        static HashSet<string> Unl => _unl ?? (_unl = new HashSet<string>(Plugin.UnlimitedCfg.Value.Split(',').Select(s => s.Trim()).Where(s => s.Length > 0)));
+        static HashSet<string> Unlimited => _unlimited ?? (_unlimited = new HashSet<string>(Plugin.UnlimitedCfg.Value.Split(',').Select(s => s.Trim()).Where(s => s.Length > 0)));
 
-        internal static bool IsUnlimited(Entry e) { return Unl.Contains(e.Se.name); }
+        internal static bool IsUnlimited(Entry e) { return Unlimited.Contains(e.Se.name); }
 
         internal static void SetUnlimited(Entry e, bool on) {
-            if (on) Unl.Add(e.Se.name); else Unl.Remove(e.Se.name);
-            Plugin.UnlimitedCfg.Value = string.Join(",", Unl);
+            if (on) Unlimited.Add(e.Se.name); else Unlimited.Remove(e.Se.name);
+            Plugin.UnlimitedCfg.Value = string.Join(",", Unlimited);
             var active = Active(e);
             if (!on && active != null)
                 active.m_ttl = e.Se.m_ttl > 0f ? active.GetDuration() + e.Se.m_ttl : 0f;
@@ -74,9 +74,9 @@ namespace Elrivia.BuffMeDaddy {
 
         internal static void KeepUnlimited() {
             var p = Player.m_localPlayer;
-            if (p == null || Unl.Count == 0) return;
+            if (p == null || Unlimited.Count == 0) return;
             foreach (var se in p.GetSEMan().GetStatusEffects())
-                if (se != null && se.m_ttl > 0f && Unl.Contains(se.name.Replace("(Clone)", "").Trim())) se.m_ttl = 0f;
+                if (se != null && se.m_ttl > 0f && Unlimited.Contains(se.name.Replace("(Clone)", "").Trim())) se.m_ttl = 0f;
         }
 
         // Keeping statuses on other players
