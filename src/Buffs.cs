@@ -94,10 +94,9 @@ namespace Elrivia.BuffMeDaddy {
         internal static void GiveTo(ZDOID who, Entry e) {
             ZRoutedRpc.instance?.InvokeRoutedRPC(who.UserID, who, "RPC_AddStatusEffect", e.Hash, true, 0, 0f, -1);
         }
-        internal static bool Kept(ZDOID who, Entry e) { HashSet<int> s; return Keep.TryGetValue(who, out s) && s.Contains(e.Hash); }
+        internal static bool Kept(ZDOID who, Entry e) { return Keep.TryGetValue(who, out var s) && s.Contains(e.Hash); }
         internal static void SetKept(ZDOID who, Entry e, bool on) {
-            HashSet<int> s;
-            if (!Keep.TryGetValue(who, out s)) Keep[who] = s = new HashSet<int>();
+            if (!Keep.TryGetValue(who, out var s)) Keep[who] = s = new HashSet<int>();
             if (on) { s.Add(e.Hash); GiveTo(who, e); } else s.Remove(e.Hash);
             // Whether turning on or off, the next resend is one interval out, since GiveTo has
             // just sent it.
